@@ -208,8 +208,8 @@ namespace IPOSysMonitorMimic
 
         public void Receive()
         {
-            // The buffer is reused for every read, and all parsing below works on the full 1024
-            // bytes.
+            // The buffer is cleared before every read, so parsing the full 1024 bytes below sees
+            // nothing of an earlier, longer packet.
             byte[] Data = new byte[1024];
             this.SetText("Thread started working");
 
@@ -220,6 +220,7 @@ namespace IPOSysMonitorMimic
                 this.SetText("Thread still working");
 
                 int lenData = 0;
+                Array.Clear(Data, 0, Data.Length);
                 try
                 {
                     lenData = stream.Read(Data, 0, Data.Length);
