@@ -23,7 +23,7 @@ namespace IPOSysMonitorMimic
         /// <summary>
         /// The request id as 8 upper-case hex digits, as ParseRequestID reads it from a reply.
         /// </summary>
-        public string requestid;
+        public string requestid = Interlocked.Increment(ref lastRequestId).ToString("X8");
 
         /// <summary>
         /// The whole frame, filled by BuildBuffer.
@@ -36,7 +36,6 @@ namespace IPOSysMonitorMimic
         public Packet(string type)
         {
             this.type = type;
-            this.requestid = Interlocked.Increment(ref lastRequestId).ToString("X8");
             this.AddNumber(0, 4);
         }
 
@@ -44,10 +43,10 @@ namespace IPOSysMonitorMimic
         /// Authenticate carries the user name after a 4-byte 1; EventRequest carries the flag
         /// string after its 2-byte length. Both texts end in a NUL byte.
         /// </summary>
-        public Packet(string type, string text) : this(type)
+        public Packet(string type, string text)
         {
             byte[] textBytes = Encoding.UTF8.GetBytes(text + "\0");
-            this.body.Clear();
+            this.type = type;
             if (type == DevLink3TCP.PacketTypes.EventRequest)
             {
                 this.AddNumber(textBytes.Length, 2);
@@ -63,7 +62,7 @@ namespace IPOSysMonitorMimic
         /// The answer to an authenticate challenge: 4-byte 0x50, 4-byte length 20, then SHA-1 of
         /// the challenge followed by the password cut or zero-padded to 16 bytes.
         /// </summary>
-        public Packet(string type, byte[] challenge, string password) : this(type)
+        public Packet(string type, byte[] challenge, string password)
         {
             byte[] secret = new byte[16];
             byte[] passwordBytes = Encoding.UTF8.GetBytes(password);
@@ -71,7 +70,7 @@ namespace IPOSysMonitorMimic
             byte[] hashInput = new byte[challenge.Length + secret.Length];
             Buffer.BlockCopy(challenge, 0, hashInput, 0, challenge.Length);
             Buffer.BlockCopy(secret, 0, hashInput, challenge.Length, secret.Length);
-            this.body.Clear();
+            this.type = type;
             this.AddNumber(0x50, 4);
             this.AddNumber(20, 4);
             this.body.AddRange(SHA1.HashData(hashInput));

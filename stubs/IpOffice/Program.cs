@@ -3,6 +3,7 @@
 // stopped: UDP 50794 (System Monitor) and TCP 50797 (DevLink3), and gives each subscribed client
 // each line of the records file once, as one call record.
 using System;
+using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
@@ -147,7 +148,7 @@ namespace IpOfficeStandIn
                         {
                             SendFrame(stream, "802A0001" + requestId + "00000000" + "00000000");
                         }
-                        else if (type == "00300001" && ReadNumber(frame, 11, 4) == 1)
+                        else if (type == "00300001" && BinaryPrimitives.ReadInt32BigEndian(frame.AsSpan(11)) == 1)
                         {
                             string name = ReadText(frame, 15);
                             if (name == user)
@@ -235,19 +236,9 @@ namespace IpOfficeStandIn
             Thread.Sleep(PAUSE_MS);
         }
 
-        private static int ReadNumber(byte[] frame, int offset, int size)
-        {
-            int value = 0;
-            for (int i = offset; i < offset + size && i < frame.Length; i++)
-            {
-                value = (value << 8) | frame[i];
-            }
-            return value;
-        }
-
         private static string ReadText(byte[] frame, int offset)
         {
-            int end = Array.IndexOf(frame, (byte)0, Math.Min(offset, frame.Length));
+            int end = Array.IndexOf(frame, (byte)0, offset);
             return Encoding.UTF8.GetString(frame, offset, (end < 0 ? frame.Length : end) - offset);
         }
     }
