@@ -23,7 +23,7 @@ namespace Tests
 
         public ChildProcess(string projectDir, string assembly, string workDir, string[] args, IDictionary<string, string> environment = null)
         {
-            string dll = Path.Combine(RepoRoot, projectDir, "bin", TestOutput.Parent.Name, TestOutput.Name, assembly + ".dll");
+            string dll = Path.Combine(OutputDir(projectDir), assembly + ".dll");
             ProcessStartInfo info = new ProcessStartInfo("dotnet") { WorkingDirectory = workDir, RedirectStandardOutput = true };
             info.ArgumentList.Add(dll);
             foreach (string arg in args)
@@ -38,6 +38,14 @@ namespace Tests
             Process.OutputDataReceived += (sender, e) => { lock (output) { output.AppendLine(e.Data); } };
             Process.Start();
             Process.BeginOutputReadLine();
+        }
+
+        /// <summary>
+        /// Where the project's build puts the program, beside the tests' own configuration.
+        /// </summary>
+        public static string OutputDir(string projectDir)
+        {
+            return Path.Combine(RepoRoot, projectDir, "bin", TestOutput.Parent.Name, TestOutput.Name);
         }
 
         public string Output

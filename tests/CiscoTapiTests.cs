@@ -12,12 +12,14 @@ namespace Tests
     public class CiscoTapiTests
     {
         private const string TwoLines = "line|1|Line 1001|2|0\nline|2|Line 1002|1|1\n";
-        private static readonly string Today = DateTime.Today.ToString("yyyyMd");
+        private const string PlayedOut = "TAPI script played out.";
+        private static readonly string Today = DateTime.Today.ToString("yyyyMMdd");
 
         private readonly string dir = Directory.CreateTempSubdirectory("ciscotapi").FullName;
 
         /// <summary>
-        /// Runs CiscoTapi to its end and gives back what it printed.
+        /// Runs CiscoTapi until its script is played out, when it must still be watching, or until
+        /// it ends without one; gives back what it printed.
         /// </summary>
         private string Run(string script, params string[] args)
         {
@@ -28,8 +30,9 @@ namespace Tests
                 environment["TAPI_SCRIPT"] = Path.Combine(dir, "script.txt");
             }
             using ChildProcess tapi = new ChildProcess("002_CiscoTapi/src", "CiscoTapi", dir, args, environment);
-            Assert.True(tapi.Process.WaitForExit(60000), "CiscoTapi did not end with its script");
-            tapi.Process.WaitForExit();
+            Assert.True(ChildProcess.WaitFor(() => tapi.Process.HasExited || tapi.Output.Contains(PlayedOut), 60));
+            Assert.True(script == null || !tapi.Process.HasExited, "CiscoTapi ended before its script was played out");
+            tapi.Dispose();
             return tapi.Output;
         }
 
@@ -79,11 +82,16 @@ namespace Tests
         [Fact]
         public void DndOn_ReadsTheStatus_Subscribes_AndWritesStatusChanges()
         {
-            string output = Run(TwoLines + DndChange, "events.csv", "dnd_on");
+            string output = Run(TwoLines + "line|3|Line 1003|2|0|0\n" + DndChange, "events.csv", "dnd_on");
 
             Assert.Contains("Version = 589824, DND Option = 0, Status = 2", output);
             Assert.Contains("DND Event Subscription Succesful for line Line 1001.", output);
             Assert.Single(Rows("events.csv"), row => row.StartsWith("DNDStateChanged,") && row.EndsWith(",Line 1001, 1, DoNotDisturbStatus_ENABLED"));
+
+            // A line without the extension has no device-specific status; it reads as zeros.
+            Assert.Contains("Could not monitor Device specific events for line Line 1003.", output);
+            Assert.Contains("Conversion bytes: " + string.Concat(Enumerable.Repeat("00 ", 56)) + "\n", output);
+            Assert.Single(Rows("events.csv"), row => row.StartsWith("MonitorLine,") && row.EndsWith(",Line 1003, 3"));
         }
 
         [Fact]

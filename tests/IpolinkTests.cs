@@ -8,19 +8,35 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// ipolink against the IP Office stand-in on 127.0.0.1.
+    /// ipolink against the IP Office stand-in on 127.0.0.1. The event file, named as a relative
+    /// path, goes beside ipolink; each test names its own and removes it.
     /// </summary>
-    public class IpolinkTests
+    public class IpolinkTests : IDisposable
     {
+        private const string Ipolink = "001_IPOSysMonitorMimic/src";
         private const string LongRecord = "CALL:D 1,2,3,4,5,6,7,8,9,10,11,12,13,14,15,16,17,18,19,20,21,22";
         private static readonly string ShortCallS = "CALL:S " + string.Join(",", Enumerable.Range(0, 4));
         private static readonly string LongCallS = "CALL:S " + string.Join(",", Enumerable.Range(0, 51));
         private static readonly string[] Records =
         {
-            LongRecord, "CALL:A 9", ShortCallS, LongCallS, "no marker here", "line 7: The phone 202 is busy"
+            LongRecord, "CALL:A 9 CALL:A 10", ShortCallS, LongCallS, "no marker here", "line 7: The phone 202 is busy"
         };
 
-        private readonly string dir = Directory.CreateTempSubdirectory("ipolink").FullName;
+        private readonly string dir;
+        private readonly string eventFile;
+
+        public IpolinkTests()
+        {
+            dir = Directory.CreateTempSubdirectory("ipolink").FullName;
+            eventFile = "events-" + Path.GetFileName(dir) + ".txt";
+        }
+
+        private string EventFilePath => Path.Combine(ChildProcess.OutputDir(Ipolink), eventFile);
+
+        public void Dispose()
+        {
+            File.Delete(EventFilePath);
+        }
 
         [DllImport("libc", SetLastError = true)]
         private static extern int kill(int pid, int sig);
@@ -35,29 +51,32 @@ namespace Tests
 
         private ChildProcess StartIpolink(string protocol, string password)
         {
-            return new ChildProcess("001_IPOSysMonitorMimic/src", "ipolink", dir,
-                new[] { "127.0.0.1:" + protocol, "admin:" + password, "events.txt:log.txt" });
+            return new ChildProcess(Ipolink, "ipolink", dir,
+                new[] { "127.0.0.1:" + protocol, "admin:" + password, eventFile + ":log.txt" });
         }
 
         private string[] EventRecords()
         {
-            return File.ReadAllLines(Path.Combine(dir, "events.txt"))
+            return File.ReadAllLines(EventFilePath)
                 .Where(line => line.StartsWith("CALL:") || line.StartsWith("The phone")).ToArray();
         }
 
         private string Log => ChildProcess.ReadIfThere(Path.Combine(dir, "log.txt"));
 
         [Fact]
-        public void Tcp_WritesEachRecordOnce_AndDropsCallSWithFewerThan50Commas()
+        public void Tcp_WritesEachRecordOnce_DropsCallSWithFewerThan50Commas_AndEndsWhenThePbxCloses()
         {
             using ChildProcess pbx = StartPbx();
             using ChildProcess ipolink = StartIpolink("TCP", "secret");
             Assert.True(ChildProcess.WaitFor(() => Log.Contains("The phone 202 is busy")), ipolink.Output);
 
-            Assert.Equal(new[] { LongRecord, "CALL:A 9", LongCallS, "The phone 202 is busy" }, EventRecords());
+            Assert.Equal(new[] { LongRecord, "CALL:A 9 ", "CALL:A 10", LongCallS, "The phone 202 is busy" }, EventRecords());
             Assert.Contains("Authenticate succeeded.", Log);
             Assert.Contains("Event register: success.", Log);
             Assert.Contains("Event size less than 50 " + ShortCallS, Log);
+
+            pbx.Dispose();
+            Assert.True(ipolink.Process.WaitForExit(10000), "ipolink kept reading a closed connection");
         }
 
         [Fact]
@@ -70,6 +89,9 @@ namespace Tests
 
             Assert.Empty(EventRecords());
             Assert.DoesNotContain("Authenticate succeeded.", Log);
+
+            Assert.Equal(0, kill(ipolink.Process.Id, 2));
+            Assert.True(ipolink.Process.WaitForExit(10000), "ipolink did not stop on Ctrl+C");
         }
 
         [Fact]
@@ -79,7 +101,7 @@ namespace Tests
             using ChildProcess ipolink = StartIpolink("UDP", "secret");
             Assert.True(ChildProcess.WaitFor(() => Log.Contains("The phone 202 is busy")), ipolink.Output);
 
-            string[] expected = { LongRecord, "CALL:A 9", ShortCallS, LongCallS, "The phone 202 is busy" };
+            string[] expected = { LongRecord, "CALL:A 9 CALL:A 10", ShortCallS, LongCallS, "The phone 202 is busy" };
             Assert.Equal(expected, EventRecords());
             string[] logLines = File.ReadAllLines(Path.Combine(dir, "log.txt")).Skip(1).ToArray();
             Assert.Equal(expected.Length, logLines.Length);
@@ -97,14 +119,16 @@ namespace Tests
         [InlineData("Too few arguments entered", "127.0.0.1:TCP", "admin:secret")]
         [InlineData("Invalid IP Address entered: 10.0.0.300", "10.0.0.300:TCP", "admin:secret", "events.txt:log.txt")]
         [InlineData("Only Support Connection for UDP and TCP protocols", "127.0.0.1:SCTP", "admin:secret", "events.txt:log.txt")]
+        [InlineData("Please enter Argument correct: events.txt", "127.0.0.1:TCP", "admin:secret", "events.txt")]
         public void BadArguments_PrintTheirMessage_AndExitWithoutConnecting(string message, params string[] args)
         {
-            using ChildProcess ipolink = new ChildProcess("001_IPOSysMonitorMimic/src", "ipolink", dir, args);
+            using ChildProcess ipolink = new ChildProcess(Ipolink, "ipolink", dir, args);
             Assert.True(ipolink.Process.WaitForExit(20000));
             ipolink.Process.WaitForExit();
 
             Assert.Contains(message, ipolink.Output);
-            Assert.False(File.Exists(Path.Combine(dir, "events.txt")) || File.Exists(Path.Combine(dir, "log.txt")));
+            Assert.DoesNotContain("Attempting establish connection.", ipolink.Output);
+            Assert.False(File.Exists(Path.Combine(dir, "log.txt")));
         }
     }
 }

@@ -172,8 +172,8 @@ namespace IPOSysMonitorMimic
         /// <param name="event_file_log">Log file to store process of monitoring events</param>
         public Communicator(IPAddress server_addr, string password, string event_file = "callevents.txt", string event_file_log = "calleventslog.txt")
         {
-            // The name is kept as given, and Start appends event records to it, so a relative name
-            // resolves against the process working directory.
+            // Start appends event records to EventFilePath, so a relative name resolves against
+            // the application directory.
             event_file_ = event_file;
             this.ServerAddr = server_addr;
             // The endpoint targets port 50794 on the given address, and Send uses it for every
@@ -269,7 +269,7 @@ namespace IPOSysMonitorMimic
                     Console.WriteLine(result);
                     lock (this.FileWriteLock)
                     {
-                        using (StreamWriter sw = File.AppendText(event_file_))
+                        using (StreamWriter sw = File.AppendText(this.EventFilePath))
                         {
                             sw.WriteLine(result);
                         }
@@ -284,6 +284,7 @@ namespace IPOSysMonitorMimic
                 }
             }
 
+            this.PulseTimer.Enabled = false;
             this.Send(PacketStrings.STOP);
         }
 

@@ -229,9 +229,17 @@ namespace IPOSysMonitorMimic
                 {
                     this.SetText("Cx Lost");
                     // Clearing the thread reference lets StartComms open a new connection and
-                    // start a new receive thread.
+                    // start a new receive thread, which takes over from this one.
+                    client.Close();
                     background = null;
                     this.StartComms();
+                }
+
+                // Nothing was read: the PBX closed the connection or the read failed, so this
+                // thread ends.
+                if (lenData == 0)
+                {
+                    return;
                 }
 
                 this.SetText("R: " + BitConverter.ToString(Data, 0).Replace("-", String.Empty));
@@ -307,11 +315,14 @@ namespace IPOSysMonitorMimic
                     else if (ParseResponse(Data) == Response.Pass)
                     {
                         this.SetText("Event register: success.");
-                        using (StreamWriter logfile = File.AppendText(_logEventsFile))
+                        lock (this.FileWriteLock)
                         {
-                            string todaysDate = DateTime.Now.ToString("M/d/yyyy");
-                            currentTime = DateTime.Now.ToString("h:mm:ss");
-                            logfile.WriteLine(todaysDate + " " + currentTime + " Started");
+                            using (StreamWriter logfile = File.AppendText(_logEventsFile))
+                            {
+                                string todaysDate = DateTime.Now.ToString("M/d/yyyy");
+                                currentTime = DateTime.Now.ToString("h:mm:ss");
+                                logfile.WriteLine(todaysDate + " " + currentTime + " Started");
+                            }
                         }
 
                         this.SetText("Event register: success.");
@@ -354,7 +365,7 @@ namespace IPOSysMonitorMimic
                 this.SetText("ConnectS: " + BitConverter.ToString(p.Bytes, 0).Replace("-", string.Empty));
                 lock(this.FileWriteLock)
                 {
-                    using (StreamWriter sw = File.AppendText(this._FileEvent))
+                    using (StreamWriter sw = File.AppendText(this.EventFilePath))
                     {
                         sw.WriteLine("ConnectS: " + BitConverter.ToString(p.Bytes, 0).Replace("-", string.Empty));
                     }
@@ -376,7 +387,7 @@ namespace IPOSysMonitorMimic
                 this.SetText("TestS: " + BitConverter.ToString(p.Bytes, 0).Replace("-", String.Empty));
                 lock (this.FileWriteLock)
                 {
-                    using (StreamWriter sw = File.AppendText(this._FileEvent))
+                    using (StreamWriter sw = File.AppendText(this.EventFilePath))
                     {
                         sw.WriteLine("TestS: " + BitConverter.ToString(p.Bytes, 0).Replace("-", String.Empty));
                     }
@@ -402,7 +413,7 @@ namespace IPOSysMonitorMimic
                     background.Start();
                     returnStatus = true;
                     this.SetText("Connected \r\n");
-                    using (StreamWriter sw = File.AppendText(this._FileEvent))
+                    using (StreamWriter sw = File.AppendText(this.EventFilePath))
                     {
                         sw.WriteLine("Connected \r\n");
                     }
@@ -430,68 +441,62 @@ namespace IPOSysMonitorMimic
 
             if (ocurrences.Count > 0)
             {
-                int evenCount = 0;
                 for (int i = 0; i < ocurrences.Count; i++)
                 {
-                    evenCount = evenCount + 1;
-                    if (evenCount == 1)
+                    int startIndex = ocurrences[i];
+                    int endIndex = 0;
+                    string mySubstring = "";
+
+                    // A record runs from its marker to the next offset in the list, or to the
+                    // end of the string when it is the last one. For example, offsets [10, 80]
+                    // give the records str[10..80) and str[80..).
+                    if (i != ocurrences.Count - 1)
                     {
-                        int startIndex = ocurrences[i];
-                        int endIndex = 0;
-                        string mySubstring = "";
+                        endIndex = ocurrences[i + 1];
+                    }
 
-                        // A record runs from its marker to the next offset in the list, or to the
-                        // end of the string when it is the last one or the next offset is not
-                        // later. For example, offsets [10, 80] give the first record as
-                        // str[10..80).
-                        if (i != ocurrences.Count - 1)
-                        {
-                            endIndex = ocurrences[i + 1];
-                        }
+                    if (endIndex > startIndex)
+                    {
+                        mySubstring = str.Substring(startIndex, endIndex - startIndex);
+                    }
+                    else
+                    {
+                        mySubstring = str.Substring(startIndex);
+                    }
 
-                        if (endIndex > startIndex)
+                    string strCALLS = mySubstring.Substring(0, Math.Min(6, mySubstring.Length));
+                    if (strCALLS == "CALL:S")
+                    {
+                        // The comma count covers the whole decoded string, not just this
+                        // record.
+                        if (numberOfComma >= 50)
                         {
-                            mySubstring = str.Substring(startIndex, endIndex - startIndex);
-                        }
-                        else
-                        {
-                            mySubstring = str.Substring(startIndex);
-                        }
-
-                        string strCALLS = mySubstring.Substring(0, 6);
-                        if (strCALLS == "CALL:S")
-                        {
-                            // The comma count covers the whole decoded string, not just this
-                            // record.
-                            if (numberOfComma >= 50)
-                            {
-                                Console.WriteLine(mySubstring);
-                                this.SetText(mySubstring);
-                                lock (this.FileWriteLock)
-                                {
-                                    using (StreamWriter sw = File.AppendText(this._FileEvent))
-                                    {
-                                        sw.WriteLine(mySubstring);
-                                    }
-                                }
-                            }
-                            else
-                            {
-                                this.SetText("Event size less than 50 " + mySubstring);
-                            }
-                        }
-                        else
-                        {
-                            // Records that do not start with "CALL:S" are written without the
-                            // comma check.
                             Console.WriteLine(mySubstring);
                             this.SetText(mySubstring);
                             lock (this.FileWriteLock)
                             {
-                                using (StreamWriter sw = File.AppendText(this._FileEvent))
+                                using (StreamWriter sw = File.AppendText(this.EventFilePath))
                                 {
                                     sw.WriteLine(mySubstring);
                                 }
+                            }
+                        }
+                        else
+                        {
+                            this.SetText("Event size less than 50 " + mySubstring);
+                        }
+                    }
+                    else
+                    {
+                        // Records that do not start with "CALL:S" are written without the
+                        // comma check.
+                        Console.WriteLine(mySubstring);
+                        this.SetText(mySubstring);
+                        lock (this.FileWriteLock)
+                        {
+                            using (StreamWriter sw = File.AppendText(this.EventFilePath))
+                            {
+                                sw.WriteLine(mySubstring);
                             }
                         }
                     }
@@ -558,8 +563,7 @@ namespace IPOSysMonitorMimic
             {
                 index = 0;
                 string find = filter[i];
-                // Advancing by one after each hit also finds overlapping matches. Offsets are
-                // grouped by marker, with all "CALL:" hits first, and are not sorted by position.
+                // Advancing by one after each hit also finds overlapping matches.
                 while ((index = result.IndexOf(find, index)) != -1)
                 {
                     list.Add(index);
@@ -567,6 +571,8 @@ namespace IPOSysMonitorMimic
                 }
 
             }
+            // Sorted by position, so each record ends where the next one starts.
+            list.Sort();
             return list;
         }
     }

@@ -56,11 +56,12 @@ namespace IPOSysMonitorMimic
                     Console.WriteLine(sig);
                     break;
             }
-            // Returning true marks the signal as handled; the main loop polls this flag once a
-            // second and then stops the communicator.
+            // In UDP mode, returning true marks the signal as handled; the main loop polls this
+            // flag once a second and then stops the communicator. In TCP mode nothing polls it,
+            // so false hands the signal on to the default handling, which ends the process.
             interrupt = true;
             Console.WriteLine(interrupt);
-            return true;
+            return comm != null;
         }
 
         // var for send a cancel to thread
@@ -88,11 +89,13 @@ namespace IPOSysMonitorMimic
                 return;
             }
 
-            // The return value is not checked; a malformed pair leaves both parts empty, which
-            // then fails IP parsing or protocol matching.
-            SplitCommand(args[0], out IPAddress, out Protocol);
-            SplitCommand(args[1], out UserName, out Password);
-            SplitCommand(args[2], out EVENT_FILE, out LOG_FILE);
+            // A malformed pair is reported by SplitCommand and stops the program.
+            if (SplitCommand(args[0], out IPAddress, out Protocol) == false
+                || SplitCommand(args[1], out UserName, out Password) == false
+                || SplitCommand(args[2], out EVENT_FILE, out LOG_FILE) == false)
+            {
+                return;
+            }
 
             IPAddress ip;
 

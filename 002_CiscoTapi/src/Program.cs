@@ -142,9 +142,9 @@ namespace CiscoTapi
             // never initialized.
             tapi_mgr_ = new TapiManager("CiscoTapi");
             Console.WriteLine("Tapi Manager created");
-            // Initialize returns false when no lines were found, and then nothing is monitored.
-            // Main returns after setup either way, so events arrive only while the process keeps
-            // running.
+            // Initialize returns false when no lines were found, and then nothing is monitored and
+            // Main returns. Otherwise the main thread then waits, so events keep arriving until
+            // the process is stopped.
             if (tapi_mgr_.Initialize())
             {
                 Console.WriteLine("Tapi Manager initialized");
@@ -156,6 +156,7 @@ namespace CiscoTapi
                 // at start are handled by the loop and later ones by OnNewTapiLine.
                 tapi_mgr_.LineAdded += new EventHandler<LineAddedEventArgs>(OnNewTapiLine);
                 Console.WriteLine("Tapi Manager lines monitored");
+                Thread.Sleep(Timeout.Infinite);
             }
             else
             {
@@ -207,9 +208,11 @@ namespace CiscoTapi
         }
         private static Cisco_LineDevStatus_Ext ByteArrayToCisco_LineDevStatus_Ext(byte[] bytes, int ext_version)
         {
-            // The array is pinned so its address stays fixed while PtrToStructure reads it; the
-            // handle is freed right after, and an exception during the read would leave it pinned.
-            // ext_version is not used here.
+            // A buffer shorter than the struct, such as the empty one of a line without the
+            // extension, is zero padded first. The array is pinned so its address stays fixed
+            // while PtrToStructure reads it; the handle is freed right after, and an exception
+            // during the read would leave it pinned. ext_version is not used here.
+            Array.Resize(ref bytes, Math.Max(bytes.Length, Marshal.SizeOf(typeof(Cisco_LineDevStatus_Ext))));
             GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
             Cisco_LineDevStatus_Ext lineCallInfo =
                 (Cisco_LineDevStatus_Ext)Marshal.PtrToStructure(
@@ -311,8 +314,8 @@ namespace CiscoTapi
         {
             Console.Write("LINEDEVSTATUS DeviceSpecficData: ");
             Console.WriteLine(ByteArrayToString(line.Status.DeviceSpecificData));
-            // The line's device-specific bytes are read straight into the extension struct, so the
-            // buffer must be at least as long as the struct's marshalled size.
+            // The line's device-specific bytes are read into the extension struct; missing bytes
+            // read as zero.
             Cisco_LineDevStatus_Ext ldse = ByteArrayToCisco_LineDevStatus_Ext(line.Status.DeviceSpecificData, version);
             Console.WriteLine("Conversion bytes: {0}", ByteArrayToString(GetObjBytes<Cisco_LineDevStatus_Ext>(ldse)));
             // The DND fields are read only when the negotiated extension version is at least the
@@ -438,7 +441,7 @@ namespace CiscoTapi
 
         /// <summary>
         /// Pack = 1 with all-int fields lays the struct out as 66 consecutive 4-byte fields, 264
-        /// bytes, so a buffer must be at least that long to be read into it.
+        /// bytes; a shorter buffer is zero padded to that length before it is read.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
         private struct Cucm_LineCallInfo_DevSpecific
@@ -511,6 +514,7 @@ namespace CiscoTapi
         }
         private static Cucm_LineCallInfo_DevSpecific ByteArrayToCucm_LineCallInfo_DevSpecific(byte[] bytes, TapiVersion tapiVersion)
         {
+            Array.Resize(ref bytes, Math.Max(bytes.Length, Marshal.SizeOf(typeof(Cucm_LineCallInfo_DevSpecific))));
             GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
             Cucm_LineCallInfo_DevSpecific lineCallInfo =
                 (Cucm_LineCallInfo_DevSpecific)Marshal.PtrToStructure(
@@ -538,12 +542,12 @@ namespace CiscoTapi
             // for the call; calls that arrived before monitoring began fall back to the current
             // Id.
             int orig_id = (call.Tag == null) ? call.Id : ((Int32)(call.Tag));
-            // The date parts are not zero padded, so 2024-03-05 with call id 42 gives "20243542"
-            // and different dates and ids can produce the same key. The date is taken when the
-            // line is written, not when the call began, so a call spanning midnight changes key.
+            // Month and day are zero padded, so 2024-03-05 with call id 42 gives "2024030542".
+            // The date is taken when the line is written, not when the call began, so a call
+            // spanning midnight changes key.
             String normalizedCallerId = String.Format("{0}{1}{2}{3}"
-                , orig_year.ToString(), orig_month.ToString()
-                , orig_day.ToString(), orig_id.ToString());
+                , orig_year.ToString(), orig_month.ToString("00")
+                , orig_day.ToString("00"), orig_id.ToString());
             //Use report timestamp CallerId CalledId TrunkId
              String strCallerFormat = String.Format("{0},{1},{2},{3},{4},{5},{6},{7}",
                     normalizedCallerId,
@@ -603,8 +607,8 @@ namespace CiscoTapi
             int orig_year = DateTime.Today.Year;
             int orig_id = (call.Tag == null) ? call.Id : ((Int32)(call.Tag));
             String normalizedCallerId = String.Format("{0}{1}{2}{3}"
-                , orig_year.ToString(), orig_month.ToString()
-                , orig_day.ToString(), orig_id.ToString());
+                , orig_year.ToString(), orig_month.ToString("00")
+                , orig_day.ToString("00"), orig_id.ToString());
             String strFormat = String.Format("{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11},{12},{13},{14},{15}"+
                     ",{16},{17},{18},{19},{20},{21},{22},{23},{24},{25},{26},{27},{28},{29}",
                     normalizedCallerId,

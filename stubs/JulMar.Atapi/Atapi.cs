@@ -3,17 +3,19 @@
 //
 // The phone system's side is a text script named by the environment variable TAPI_SCRIPT, one
 // row one happening, fields separated by '|'; blank rows and rows starting with '#' are skipped:
-//   line|<line id>|<name>|<DND status>|<DND option>       a line present at start
-//   addline|<line id>|<name>|<DND status>|<DND option>    a line added while running (LineAdded)
+//   line|<line id>|<name>|<DND status>|<DND option>[|<extension version>]   a line present at start
+//   addline|<line id>|<name>|<DND status>|<DND option>[|<extension version>]   a line added later
 //   call|<line id>|<call id>|<origin>|<caller>|<called>[|<redirection>]   a new call (NewCall)
 //   state|<call id>|<state>[|<mode>]                      a call state change (CallStateChanged)
 //   info|<call id>|<what changed>                         a call info change (CallInfoChanged)
 //   dnd|<line id>|status|<value>  or  dnd|<line id>|option|<value>   a DND change on a line
 //   button|<line id>|<button>|<state>                     a button pressed on the line's phone
 //   phonestate|<line id>|<change>                         a state change of the line's phone
-// DND status: 0 unknown, 1 enabled, 2 disabled; DND option: 0 none, 1 ringer off, 2 reject.
-// Initialize reads the lines; a foreground thread then plays the other rows in order, each once
-// its line (or phone) is monitored, and drops a row whose line is not monitored within a while.
+// DND status: 0 unknown, 1 enabled, 2 disabled; DND option: 0 none, 1 ringer off, 2 reject. The
+// extension version, in hex, is the one device-specific version the line supports (default
+// 00090000; 0 for none). Initialize reads the lines; a background thread then plays the other
+// rows in order, each once its line (or phone) is monitored, drops a row whose line is not
+// monitored within a while, and prints "TAPI script played out." at the end.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -78,13 +80,14 @@ namespace JulMar.Atapi
             {
                 return false;
             }
-            new Thread(() => Play(rows.Where(row => row[0] != "line"))).Start();
+            new Thread(() => Play(rows.Where(row => row[0] != "line"))) { IsBackground = true }.Start();
             return true;
         }
 
         private static TapiLine NewLine(string[] row)
         {
-            return new TapiLine(int.Parse(row[1]), row[2], uint.Parse(row[3]), uint.Parse(row[4]));
+            int extensionVersion = row.Length > 5 ? Convert.ToInt32(row[5], 16) : 0x00090000;
+            return new TapiLine(int.Parse(row[1]), row[2], uint.Parse(row[3]), uint.Parse(row[4]), extensionVersion);
         }
 
         private void Play(IEnumerable<string[]> rows)
@@ -150,6 +153,7 @@ namespace JulMar.Atapi
                         break;
                 }
             }
+            Console.WriteLine("TAPI script played out.");
         }
 
         /// <summary>
@@ -172,19 +176,21 @@ namespace JulMar.Atapi
 
     public class TapiLine
     {
-        /// <summary>
-        /// The one device-specific extension version that this phone system supports.
-        /// </summary>
-        private const int ExtensionVersion = 0x00090000;
         private const int DndMessage = 26;
         private const int DndChangedFlag = 0x20;
 
         private EventHandler<DeviceSpecificEventArgs> deviceSpecificHandler;
         private uint dndStatus;
         private uint dndOption;
+        /// <summary>
+        /// The one device-specific extension version that the line supports, 0 for none.
+        /// </summary>
+        private readonly int extensionVersion;
+        private volatile int negotiatedVersion;
 
-        internal TapiLine(int id, string name, uint dndStatus, uint dndOption)
+        internal TapiLine(int id, string name, uint dndStatus, uint dndOption, int extensionVersion)
         {
+            this.extensionVersion = extensionVersion;
             Id = id;
             Name = name;
             this.dndStatus = dndStatus;
@@ -208,14 +214,18 @@ namespace JulMar.Atapi
         public event EventHandler<LineInfoChangeEventArgs> Changed { add { } remove { } }
 
         /// <summary>
-        /// The line's status; its device-specific part is laid out as the LINEDEVSTATUS
-        /// extension: supported encoding, 21 UTF-16 characters of alternate script, then the DND
-        /// option and status at offsets 48 and 52.
+        /// The line's status; its device-specific part is empty until an extension version is
+        /// negotiated, then laid out as the LINEDEVSTATUS extension: supported encoding, 21 UTF-16
+        /// characters of alternate script, then the DND option and status at offsets 48 and 52.
         /// </summary>
         public LineStatus Status
         {
             get
             {
+                if (negotiatedVersion == 0)
+                {
+                    return new LineStatus(new byte[0]);
+                }
                 byte[] data = new byte[56];
                 BitConverter.GetBytes(dndOption).CopyTo(data, 48);
                 BitConverter.GetBytes(dndStatus).CopyTo(data, 52);
@@ -225,12 +235,13 @@ namespace JulMar.Atapi
 
         public int NegotiateExtensions(int lowVersion, int highVersion, EventHandler<DeviceSpecificEventArgs> handler)
         {
-            if (ExtensionVersion < lowVersion || ExtensionVersion > highVersion)
+            if (extensionVersion < lowVersion || extensionVersion > highVersion)
             {
                 throw new TapiException("Incompatible extension version.");
             }
             deviceSpecificHandler = handler;
-            return ExtensionVersion;
+            negotiatedVersion = extensionVersion;
+            return extensionVersion;
         }
 
         public void Monitor()

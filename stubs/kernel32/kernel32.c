@@ -2,7 +2,8 @@
  * Stand-in for Windows' Kernel32 away from Windows, built as libKernel32.so beside ipolink.
  * It exports only SetConsoleCtrlHandler: the handler is recorded, and each SIGINT (Ctrl+C)
  * calls it with CTRL_C_EVENT (0) from a thread of its own. The signal handler only writes a
- * byte to a pipe that this thread reads.
+ * byte to a pipe that this thread reads. Where no handler takes the signal (none is recorded,
+ * or it returns false), the default handling ends the process, here by SIGINT's own action.
  */
 #include <pthread.h>
 #include <signal.h>
@@ -26,8 +27,9 @@ static void *dispatch(void *unused)
 {
     char byte;
     while (read(signal_pipe[0], &byte, 1) == 1) {
-        if (handler != NULL) {
-            handler(0);
+        if (handler == NULL || !handler(0)) {
+            signal(SIGINT, SIG_DFL);
+            raise(SIGINT);
         }
     }
     return unused;
