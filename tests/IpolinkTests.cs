@@ -80,7 +80,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Tcp_WrongPassword_GetsNoRecord()
+        public void Tcp_WrongPassword_GetsNoRecord_AndStopsOnCtrlC()
         {
             using ChildProcess pbx = StartPbx();
             using ChildProcess ipolink = StartIpolink("TCP", "guess");
