@@ -29,7 +29,7 @@ namespace Tests
                 File.WriteAllText(Path.Combine(dir, "script.txt"), script);
                 environment["TAPI_SCRIPT"] = Path.Combine(dir, "script.txt");
             }
-            using ChildProcess tapi = new ChildProcess("002_CiscoTapi/src", "CiscoTapi", dir, args, environment);
+            using ChildProcess tapi = new ChildProcess("CiscoTapi", "CiscoTapi", dir, args, environment);
             Assert.True(ChildProcess.WaitFor(() => tapi.Process.HasExited || tapi.Output.Contains(PlayedOut), 60));
             Assert.True(script == null || !tapi.Process.HasExited, "CiscoTapi ended before its script was played out");
             tapi.Dispose();

@@ -13,7 +13,7 @@ namespace Tests
     /// </summary>
     public class IpolinkTests : IDisposable
     {
-        private const string Ipolink = "001_IPOSysMonitorMimic/src";
+        private const string Ipolink = "IPOSysMonitorMimic";
         private const string LongRecord = "CALL:D 1,2,3,4,5,6,7,8,9,10,11,12,13,14,15,16,17,18,19,20,21,22";
         private static readonly string ShortCallS = "CALL:S " + string.Join(",", Enumerable.Range(0, 4));
         private static readonly string LongCallS = "CALL:S " + string.Join(",", Enumerable.Range(0, 51));
