@@ -207,8 +207,7 @@ namespace IPOSysMonitorMimic
 
             // Login comes first. The encoded password follows the prefix in the same datagram, and
             // one reply is read and dropped before any subscription packet is sent.
-            string cc = this.SysMEncrypt(this.Password);
-            this.Send(PacketStrings.PASSWORD_PREFIX + cc);
+            this.Send(PacketStrings.PASSWORD_PREFIX + this.SysMEncrypt(this.Password));
             this.Receive();
 
             lock (this.FileWriteLock)
@@ -326,16 +325,12 @@ namespace IPOSysMonitorMimic
             // 98+13+0=111, so the result is "02" + "6F6F" = "026F6F". An empty password gives
             // "00".
             int passwordLength = password.Length;
-            int i = 0;
             int j = passwordLength - 1;
             string passEncoded = string.Empty;
 
             foreach (char c in password)
             {
-                string chars = this.CharToHexString(c, j);
-
-                passEncoded += chars;
-                i++;
+                passEncoded += this.CharToHexString(c, j);
                 j--;
             }
 

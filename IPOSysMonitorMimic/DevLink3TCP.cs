@@ -215,8 +215,7 @@ namespace IPOSysMonitorMimic
 
             while (true)
             {
-                DateTime now = DateTime.Now;
-                string currentTime = now.ToString("h:mm:ss");
+                string currentTime = DateTime.Now.ToString("h:mm:ss");
                 this.SetText("Thread still working");
 
                 int lenData = 0;
@@ -243,8 +242,7 @@ namespace IPOSysMonitorMimic
                 }
 
                 this.SetText("R: " + BitConverter.ToString(Data, 0).Replace("-", String.Empty));
-                System.Text.Encoding unicode = System.Text.Encoding.Unicode;
-                string result = unicode.GetString(Data);
+                string result = Encoding.Unicode.GetString(Data);
 
                 this.SetText("Parse header: " + ParseHeader(Data));
 
@@ -257,8 +255,7 @@ namespace IPOSysMonitorMimic
                 {
                     if (ParseResponse(Data) == Response.Challenge)
                     {
-                        Packet p = null;
-                        p = new Packet(PacketTypes.Authenticate, GetChallenge(Data), this._Pass);
+                        Packet p = new Packet(PacketTypes.Authenticate, GetChallenge(Data), this._Pass);
                         p.BuildBuffer();
                         // The pending id moves to the challenge answer, so the next AuthenticateR
                         // is matched against it.
@@ -275,10 +272,9 @@ namespace IPOSysMonitorMimic
                     else if (ParseResponse(Data) == Response.Pass)
                     {
                         this.SetText("Authenticate succeeded.");
-                        Packet p = null;
                         // Events are requested only after authentication passes, and the flag
                         // string is sent as given.
-                        p = new Packet(PacketTypes.EventRequest, "-CD2");
+                        Packet p = new Packet(PacketTypes.EventRequest, "-CD2");
                         p.BuildBuffer();
                         pendingRequest = p.requestid;
                         stream.Write(p.Bytes, 0, p.Bytes.Length);
@@ -357,8 +353,7 @@ namespace IPOSysMonitorMimic
             // when the reply is checked.
             if(StartComms())
             {
-                Packet p = null;
-                p = new Packet(PacketTypes.Authenticate, _User);
+                Packet p = new Packet(PacketTypes.Authenticate, _User);
                 p.BuildBuffer();
                 this.pendingRequest = p.requestid;
                 stream.Write(p.Bytes, 0, p.Bytes.Length);
@@ -380,8 +375,7 @@ namespace IPOSysMonitorMimic
         {
             if(StartComms())
             {
-                Packet p = null;
-                p = new Packet(PacketTypes.Test);
+                Packet p = new Packet(PacketTypes.Test);
                 p.BuildBuffer();
                 stream.Write(p.Bytes, 0, p.Bytes.Length);
                 this.SetText("TestS: " + BitConverter.ToString(p.Bytes, 0).Replace("-", String.Empty));
@@ -429,10 +423,9 @@ namespace IPOSysMonitorMimic
 
         private void DataProccesing(byte[] Data)
         {
-            System.Text.Encoding unicode = System.Text.Encoding.Unicode;
             // The whole buffer is decoded as UTF-16 and cleaned before the markers are searched,
             // so the offsets refer to the cleaned text.
-            string str = unicode.GetString(Data);
+            string str = Encoding.Unicode.GetString(Data);
             str = RemoveJunk(str);
             this.SetText("Data Processing: " + str);
 
@@ -511,7 +504,7 @@ namespace IPOSysMonitorMimic
 
         private string ParseHeader(byte[] Data)
         {
-            return BitConverter.ToString(Data, 0).Replace("-", string.Empty).Substring(6, 8); ;
+            return BitConverter.ToString(Data, 0).Replace("-", string.Empty).Substring(6, 8);
         }
         private string ParseRequestID(byte[] Data)
         {
@@ -534,7 +527,7 @@ namespace IPOSysMonitorMimic
         {
             // Byte 18 holds the challenge length, and the challenge starts at byte 19. For
             // example, Data[18] = 16 copies bytes 19 to 34.
-            int size = Convert.ToInt16(Data[18]);
+            int size = Data[18];
             byte[] challenge = new byte[size];
             Buffer.BlockCopy(Data, 19, challenge, 0, size);
             return challenge;
@@ -551,8 +544,8 @@ namespace IPOSysMonitorMimic
         {
             // The number of parts minus one equals the number of commas, so "a,b,,c" splits into 4
             // parts and gives 3.
-            int numberOfWaters = text.Split(',').Length - 1; ;
-            return numberOfWaters;
+            int numberOfCommas = text.Split(',').Length - 1;
+            return numberOfCommas;
         }
         private List<int> ReturnOcurrenceIndex(string result)
         {

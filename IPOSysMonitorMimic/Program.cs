@@ -126,7 +126,6 @@ namespace IPOSysMonitorMimic
                 while (!ShouldShutdown())
                 {
                     Thread.Sleep(1000);
-                    string _time = DateTime.Now.ToString("h:mm:ss");
                 }
 
                 Shutdown();
