@@ -47,7 +47,7 @@ namespace IPOSysMonitorMimic
         /// <summary>
         /// Sys M bitwise codes for sending commands for monitoring calls and call id.
         /// </summary>
-        public static class SnmpTrapedGeneration
+        public static class CallTrapCodes
         {
             /// <summary>
             /// Sys M bitwise codes for triggering on caller id and calls
@@ -63,7 +63,7 @@ namespace IPOSysMonitorMimic
         /// <summary>
         /// Sys M bitwise codes for sending commands for monitoring trap events. 
         /// </summary>
-        public static class TftpHuntGeneration
+        public static class TftpTrapCodes
         {
             /// <summary>
             /// Sys M bitwise codes for triggering on tftp events.
@@ -223,7 +223,7 @@ namespace IPOSysMonitorMimic
             // Flag options go out before the On codes, and the On codes go out in array order.
             this.Send(PacketStrings.FLAG_OPTIONS);
 
-            foreach (string s in SnmpTrapedGeneration.On)
+            foreach (string s in CallTrapCodes.On)
             {
                 this.Send(s);
             }
