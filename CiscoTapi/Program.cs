@@ -89,7 +89,7 @@ namespace CiscoTapi
         }        
         private static void WriteToFile( LineDescriptor pfx, String msg)
         {
-            String output = (pfx).ToString() + "," + msg;
+            String output = pfx.ToString() + "," + msg;
 
             Console.WriteLine(output);
 
@@ -106,7 +106,7 @@ namespace CiscoTapi
         }
         private static void WriteToFileLog(LineDescriptor pfx, String msg)
         {
-            String output = (pfx).ToString() + "," + msg;
+            String output = pfx.ToString() + "," + msg;
 
             Console.WriteLine(output);
                 
@@ -124,11 +124,10 @@ namespace CiscoTapi
             try{   
             {
                 // This block prints the marshalled subscription request, its size and the offset
-                // of the flag field before setup begins; 0x20 matches
-                // DEVSPECIFIC_DONOTDISTURB_CHANGED.
+                // of the flag field before setup begins.
                 CCiscoLineDevSpecificSetStatusMsgs msg = new CCiscoLineDevSpecificSetStatusMsgs();
                 msg.MsgType = SLDST_SET_STATUS_MESSAGES;
-                msg.DevSpecificStatusMsgsFlag = 0x00000020;
+                msg.DevSpecificStatusMsgsFlag = DEVSPECIFIC_DONOTDISTURB_CHANGED;
 		        Console.WriteLine(ByteArrayToString(GetSetStatusMsgsBytes(msg)));
                 Console.WriteLine(Marshal.SizeOf(typeof(CCiscoLineDevSpecificSetStatusMsgs)));
                 Console.WriteLine(Marshal.OffsetOf(typeof(CCiscoLineDevSpecificSetStatusMsgs),"DevSpecificStatusMsgsFlag"));
@@ -214,11 +213,11 @@ namespace CiscoTapi
             // during the read would leave it pinned. ext_version is not used here.
             Array.Resize(ref bytes, Math.Max(bytes.Length, Marshal.SizeOf(typeof(Cisco_LineDevStatus_Ext))));
             GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            Cisco_LineDevStatus_Ext lineCallInfo =
+            Cisco_LineDevStatus_Ext lineDevStatus =
                 (Cisco_LineDevStatus_Ext)Marshal.PtrToStructure(
                     handle.AddrOfPinnedObject(), typeof(Cisco_LineDevStatus_Ext));
             handle.Free();
-            return lineCallInfo;
+            return lineDevStatus;
         }
         private static void MonitorTapiLine(TapiLine line)
         {
@@ -411,7 +410,6 @@ namespace CiscoTapi
         }
         private static void OnCallStateChanged(object sender, CallStateEventArgs e)
         {
-            TapiCall call = e.Call;
             string printFormat = "{0},{1},{2},{3}";
             String oneStateLine = String.Format(printFormat, TapiCallToString(e.Call), e.OldCallState, e.CallState, e.MediaModes);
             String oneStateLineLog = String.Format(printFormat, TapiCallToStringLog(e.Call), e.OldCallState, e.CallState, e.MediaModes);
@@ -541,7 +539,7 @@ namespace CiscoTapi
             // Tag holds the call id stamped by OnNewTapiCall, so the key stays the one first seen
             // for the call; calls that arrived before monitoring began fall back to the current
             // Id.
-            int orig_id = (call.Tag == null) ? call.Id : ((Int32)(call.Tag));
+            int orig_id = (call.Tag == null) ? call.Id : (int)call.Tag;
             // Month and day are zero padded, so 2024-03-05 with call id 42 gives "2024030542".
             // The date is taken when the line is written, not when the call began, so a call
             // spanning midnight changes key.
@@ -605,7 +603,7 @@ namespace CiscoTapi
             int orig_day = DateTime.Today.Day;
             int orig_month = DateTime.Today.Month;
             int orig_year = DateTime.Today.Year;
-            int orig_id = (call.Tag == null) ? call.Id : ((Int32)(call.Tag));
+            int orig_id = (call.Tag == null) ? call.Id : (int)call.Tag;
             String normalizedCallerId = String.Format("{0}{1}{2}{3}"
                 , orig_year.ToString(), orig_month.ToString("00")
                 , orig_day.ToString("00"), orig_id.ToString());
